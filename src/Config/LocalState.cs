@@ -106,8 +106,8 @@ public sealed class LocalState
 
     private sealed class Settings
     {
-        public string ApiBaseUrl { get; set; } = "https://api.shopprint.example";
-        public string RealtimeUrl { get; set; } = "https://rt.shopprint.example";
+        public string ApiBaseUrl { get; set; } = Constants.DefaultApiBaseUrl;
+        public string RealtimeUrl { get; set; } = Constants.DefaultRealtimeUrl;
         public Guid InstallId { get; set; }
         public string? PrinterName { get; set; }
         public string? ColourPrinterName { get; set; }

@@ -364,7 +364,8 @@ public sealed class DispatchEngine : IDisposable
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, Math.Pow(2, i))), ct).ConfigureAwait(false);
             }
         }
-        throw last ?? new ApiException(HttpStatusCode.InternalServerError, "PRINTED_REPORT_FAILED", "The backend did not acknowledge the print result.");
+        throw last ?? new ApiException(HttpStatusCode.InternalServerError,
+            new ApiErrorBody("PRINTED_REPORT_FAILED", null, "The backend did not acknowledge the print result.", null));
     }
 
     /// <summary>
