@@ -121,7 +121,7 @@ public sealed class LocalState
         Save();
     }
 
-    public void SetColourPrinter(string printerName)
+    public void SetColourPrinter(string? printerName)
     {
         _settings.ColourPrinterName = printerName;
         Save();

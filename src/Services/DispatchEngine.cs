@@ -502,7 +502,7 @@ public sealed class DispatchEngine : IDisposable
     /// The same name is used to submit, watch and cancel a job, so all three must agree on it.
     /// </summary>
     private static string DocumentName(string dispatchId) => "Jalviren " + dispatchId;
-    private static Dictionary<string, object?> F(params (string, object?)[] pairs) => pairs.ToDictionary(p => p.Item1, p => p.Item2);
+    internal static Dictionary<string, object?> F(params (string, object?)[] pairs) => pairs.ToDictionary(p => p.Item1, p => p.Item2);
 
     public void Dispose() => _one.Dispose();
 }
