@@ -85,10 +85,10 @@ public sealed class ConnectorServiceTests : IDisposable
     {
         await Paired("Assisted");
         var first = await _backend.AddOrder("A-1", pages: 2, copies: 2);
-        await _backend.AddOrder("A-2");
+        var second = await _backend.AddOrder("A-2");
 
         var status = await Until(s => s.Queue.Count == 2, seconds: 10);
-        Assert.Equal([first, status.Queue[1].OrderId], status.Queue.Select(q => q.OrderId));
+        Assert.Equal([first, second], status.Queue.Select(q => q.OrderId));
         Assert.True(status.Queue[0].IsHead);
         Assert.Equal(4, status.Queue[0].PagesBilled);
     }
