@@ -134,8 +134,9 @@ public sealed class ConnectorServiceTests : IDisposable
 
         await _backend.Post($"shop/orders/{order}/cancel", new { });
 
-        await Eventually.Until(() => Task.FromResult(_space.Queued("Front")), q => q.Length == 0, 10);
-        Assert.Contains(_space.LogLines, l => l.Contains("dispatch.cancelled") && l.Contains("\"removed_from_spooler\":true"));
+        await Eventually.Until(() => Task.FromResult(_space.LogLines.ToArray()),
+            lines => lines.Any(l => l.Contains("dispatch.cancelled") && l.Contains("\"removed_from_spooler\":true")), 10);
+        Assert.Empty(_space.Queued("Front"));
         Assert.Equal("cancelled", (await _backend.Order(order)).GetProperty("state").GetString());
     }
 
@@ -181,7 +182,7 @@ public sealed class ConnectorServiceTests : IDisposable
         var order = await _backend.AddOrder("J-1");
         await Until(s => s.Queue.Count == 1);
         service.PrintOrder(order);
-        var waiting = await Until(s => s.Active?.Stage == "Waiting for the printer");
+        var waiting = await Until(s => s.Active?.Stage == "Waiting for the printer" && s.LastError is not null);
         Assert.Equal("Front: Add paper", waiting.LastError);
         Assert.Empty(_space.Spooled("Front"));
 
