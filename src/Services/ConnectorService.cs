@@ -107,7 +107,7 @@ public sealed class ConnectorService : IDisposable
             {
                 code = await _api.RequestPairingCodeAsync(_state.InstallId, Environment.MachineName, stop).ConfigureAwait(false);
             }
-            catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException && !stop.IsCancellationRequested)
+            catch (Exception e) when (Passing(e, stop))
             {
                 Update(s => s with { PairingCode = null, PairingExpiresAt = null, LastError = e.Message });
                 await Task.Delay(Constants.PairClaimPoll, stop).ConfigureAwait(false);
@@ -127,7 +127,7 @@ public sealed class ConnectorService : IDisposable
                     return claim.DeviceToken;
                 }
                 // Until the shop enters the code, the claim is refused; keep asking until it expires.
-                catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException && !stop.IsCancellationRequested) { }
+                catch (Exception e) when (Passing(e, stop)) { }
             }
         }
     }
@@ -178,7 +178,7 @@ public sealed class ConnectorService : IDisposable
             EndSession("device.revoked");
             ct.ThrowIfCancellationRequested();
         }
-        catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
+        catch (Exception e) when (Passing(e, ct))
         {
             // The saved name stands in, and the heartbeat brings the mode.
             _log.Warn(Guid.NewGuid().ToString(), "shop.unknown", Actor.Connector, DispatchEngine.F(("error", e.Message)));
@@ -282,6 +282,10 @@ public sealed class ConnectorService : IDisposable
             await Delay(Constants.SpoolerPoll, stop).ConfigureAwait(false);
         }
     }
+
+    /// <summary>A refusal, a lost connection or a timeout, and not the service stopping: worth trying again.</summary>
+    private static bool Passing(Exception e, CancellationToken ct) =>
+        e is ApiException or HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested;
 
     /// <summary>No printer chosen reads as an error, as a printer Windows doesn't know does.</summary>
     private static SpoolerState Sample(string? printer) =>
