@@ -1,7 +1,9 @@
 // Stand-in for System.Printing (the Windows print spooler's queues and jobs), for the Linux build
-// only: the members the connector calls, over the printer files that Spool.cs reads. A queued job
-// prints its next page on each Refresh while its printer has no condition that holds it, and
-// leaves the queue once every page of every copy is out.
+// only: the members the connector calls, over the printer files that Spool.cs reads. As a real
+// spooler prints whether anybody follows a job or not, each PrintQueue.Refresh prints the next
+// page of the printer's first job, after reading the queue, while the printer has no condition
+// that holds it. The job leaves the queue once every page of every copy is out; a
+// PrintSystemJobInfo.Refresh only reads it again.
 using Jalviren.Stubs.Windows;
 
 namespace System.Printing;
@@ -70,6 +72,8 @@ public sealed class PrintQueue : IDisposable
     {
         _printer = Spool.Find(_printer.Name) ?? throw new PrintSystemException($"The printer {_printer.Name} is gone.");
         _jobs = Spool.Jobs(_printer);
+        // The look reports the queue as it found it; the printer then moves on by a page.
+        if (_jobs.Count > 0) Spool.Advance(_printer, _jobs[0].File);
     }
 
     public IEnumerable<PrintSystemJobInfo> GetPrintJobInfoCollection() =>
@@ -110,26 +114,18 @@ public sealed class PrintSystemJobInfo
     public bool IsUserInterventionRequired => Waiting && _printer!.Has("user_intervention");
     private bool Waiting => !_printed && !_deleted && _printer is not null;
 
-    /// <summary>Reads the job again and, while nothing holds its printer, prints its next page.</summary>
+    /// <summary>Reads the job again; its pages come out as its printer's queue is looked at.</summary>
     public void Refresh()
     {
         if (!Waiting) return;
         _printer = Spool.Find(_printerName);
-        if (Spool.Read(_job.File) is not { } job)
+        if ((Spool.Read(_job.File) ?? Spool.Read(Spool.Done(_job.File))) is { } job)
         {
-            // Taken out of the queue by someone else.
-            _deleted = true;
-            return;
+            _job = job;
+            _printed = job.Done;
         }
-        _job = job;
-        if (_printer is null || _printer.Stopped) return;
-        _job.Printed++;
-        if (_job.Printed >= _job.Pages * _job.Copies)
-        {
-            _printed = true;
-            Spool.Remove(_job);
-        }
-        else Spool.Write(_job);
+        // Taken out of the queue by someone else.
+        else _deleted = true;
     }
 
     public void Cancel()

@@ -6,8 +6,9 @@
 // Paper is a standard name, or name=WIDTHxHEIGHT in hundredths of an inch. Conditions are
 // out_of_paper, paper_jam, door_open, toner_low, paper_problem, error, offline, not_available,
 // paused and user_intervention. Files are read afresh on every look, so a condition can be changed
-// while the connector runs. A printer's queued jobs, and the PDF of each, are kept in the folder
-// <printer file>.queue beside its file.
+// while the connector runs. A printer's queued jobs are kept as N.json, and the PDF of each as
+// N.pdf, in the folder <printer file>.queue beside its file; a job that has printed is renamed
+// N.done and is no longer queued.
 using System.Drawing.Printing;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -64,6 +65,7 @@ internal sealed class StubJob
     public int Pages { get; set; }
     public int Copies { get; set; }
     public int Printed { get; set; }
+    [JsonIgnore] public bool Done => Printed >= Pages * Copies;
     [JsonIgnore] public string File { get; set; } = "";
 }
 
@@ -133,6 +135,24 @@ internal static class Spool
             return id;
         }
     }
+
+    /// <summary>
+    /// Prints the next page of a queued job unless its printer is held. Once every page of every
+    /// copy is out, the job is kept as N.done, so a later look at it finds it printed rather than
+    /// taken out.
+    /// </summary>
+    public static void Advance(StubPrinter printer, string file)
+    {
+        lock (Gate)
+        {
+            if (printer.Stopped || Read(file) is not { } job) return;
+            job.Printed++;
+            Write(job);
+            if (job.Done) File.Move(file, Done(file), true);
+        }
+    }
+
+    public static string Done(string file) => Path.ChangeExtension(file, ".done");
 
     public static void Write(StubJob job)
     {
