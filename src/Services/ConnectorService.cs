@@ -199,8 +199,10 @@ public sealed class ConnectorService : IDisposable
     {
         while (true)
         {
-            var printer = _state.PrinterName;
-            var wire = SpoolerMonitor.ToWire(Sample(printer));
+            // The spooler watch reads the printer every two seconds; the heartbeat tells what it last saw.
+            var seen = Status;
+            var printer = seen.PrinterName;
+            var wire = SpoolerMonitor.ToWire(seen.Spooler);
             try
             {
                 var ack = await channel.HeartbeatAsync(wire, printer ?? string.Empty, ct).ConfigureAwait(false);
