@@ -77,7 +77,7 @@ public sealed class PrintQueue : IDisposable
     }
 
     public IEnumerable<PrintSystemJobInfo> GetPrintJobInfoCollection() =>
-        _jobs.Select(j => new PrintSystemJobInfo(_printer.Name, j)).ToList();
+        _jobs.Select(j => new PrintSystemJobInfo(_printer, j)).ToList();
 
     public void Dispose() { }
 }
@@ -90,11 +90,11 @@ public sealed class PrintSystemJobInfo
     private bool _printed;
     private bool _deleted;
 
-    internal PrintSystemJobInfo(string printerName, StubJob job)
+    internal PrintSystemJobInfo(StubPrinter printer, StubJob job)
     {
-        _printerName = printerName;
+        _printerName = printer.Name;
         _job = job;
-        _printer = Spool.Find(printerName);
+        _printer = printer;
     }
 
     public string Name => _job.Name;
