@@ -228,5 +228,11 @@ public sealed class ConnectorServiceTests : IDisposable
         var done = await OrderState(order, "completed");
         Assert.Equal("41", done.GetProperty("spooler_job_id").GetString());
         Assert.Null(new DispatchJournal().Load());
+
+        // A restart that lost the journal's clearing repeats the completion under a new key: the
+        // backend refuses it as already completed, and that ends the report.
+        new DispatchJournal().Save(new PendingDispatch(dispatch, "Front", "completed", "41", Guid.NewGuid()));
+        await _backend.Post("shop/mode", new { mode = "Assisted" });
+        await Eventually.Until(() => Task.FromResult(new DispatchJournal().Load()), pending => pending is null);
     }
 }

@@ -347,9 +347,10 @@ public sealed class DispatchEngine : IDisposable
             {
                 return;
             }
+            // A repeated completion is refused as a transition from completed. Only the completion
+            // report answers a StateResponse; the lambda's own method name never names its call.
             catch (ApiException e) when (e.ErrorCode == "INVALID_STATE_TRANSITION" &&
-                string.Equals(report.Method.Name, nameof(ApiClient.CompletedAsync),
-                    StringComparison.Ordinal))
+                typeof(T) == typeof(StateResponse))
             {
                 return;
             }

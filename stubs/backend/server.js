@@ -186,6 +186,9 @@ const connector = {
   'POST orders/:id/completed': ({ req, body, id }) => {
     device(req);
     const order = orderFor(id);
+    // A second completion of the same dispatch, under a new key, is a transition from completed.
+    if (order.state === 'completed' && order.currentDispatch === body.dispatch_id)
+      fail(409, 'INVALID_STATE_TRANSITION', 'conflict', 'This order is already completed.');
     currentDispatch(order, body.dispatch_id);
     const wasWaiting = waiting(order);
     order.state = 'completed';
