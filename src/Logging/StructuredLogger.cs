@@ -105,8 +105,12 @@ public sealed class StructuredLogger
             lock (Gate)
             {
                 System.IO.Directory.CreateDirectory(Directory);
-                // The file name uses the UTC date, so a new file starts at UTC midnight.
-                File.AppendAllText(System.IO.Path.Combine(Directory, $"connector-{DateTime.UtcNow:yyyyMMdd}.log"), line + Environment.NewLine);
+                // The file name uses the UTC date, so a new file starts at UTC midnight. It is shared
+                // for writing too, so another process appending at the same moment is no sharing
+                // violation.
+                using var file = new FileStream(System.IO.Path.Combine(Directory, $"connector-{DateTime.UtcNow:yyyyMMdd}.log"),
+                    FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                file.Write(System.Text.Encoding.UTF8.GetBytes(line + Environment.NewLine));
             }
         }
     }
