@@ -248,6 +248,11 @@ public partial class MainWindow : Window
             {
                 result = "The printer did not accept the page.";
             }
+            catch (Exception error)
+            {
+                // Any other failure still ends the wait, or the line would keep saying "Sending".
+                result = error.Message;
+            }
             Dispatcher.BeginInvoke(() => TestText.Text = result);
         });
     }

@@ -36,11 +36,15 @@ public sealed class SpoolerMonitor
         using var server = new LocalPrintServer();
         // Both local queues and connected network queues are listed, sorted without regard to
         // case.
-        return server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+        using var queues = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+        var names = queues
             .Where(q => !IsVirtual(q))
             .Select(q => q.Name)
             .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
             .ToList();
+        // The collection and every queue in it hold spooler handles until disposed.
+        foreach (var queue in queues) queue.Dispose();
+        return names;
     }
 
     public static string? DefaultPrinterName()

@@ -23,8 +23,8 @@ public sealed record PrintDriver(string Name);
 
 public sealed class LocalPrintServer : IDisposable
 {
-    public IEnumerable<PrintQueue> GetPrintQueues(EnumeratedPrintQueueTypes[] types) =>
-        Spool.Printers().Select(p => new PrintQueue(p)).ToList();
+    public PrintQueueCollection GetPrintQueues(EnumeratedPrintQueueTypes[] types) =>
+        new(Spool.Printers().Select(p => new PrintQueue(p)).ToList());
 
     public PrintQueue GetPrintQueue(string printerName) =>
         new(Spool.Find(printerName) ?? throw new PrintSystemException($"The printer name is invalid: {printerName}"));
@@ -33,6 +33,13 @@ public sealed class LocalPrintServer : IDisposable
         new(Spool.Printers().FirstOrDefault(p => p.Default)
             ?? throw new PrintSystemException("There is no default printer."));
 
+    public void Dispose() { }
+}
+
+public sealed class PrintQueueCollection(List<PrintQueue> queues) : IEnumerable<PrintQueue>, IDisposable
+{
+    public IEnumerator<PrintQueue> GetEnumerator() => queues.GetEnumerator();
+    Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
 }
 
