@@ -10,9 +10,5 @@ public enum ArtState
     Printing,
     Attention,
     /// <summary>Not set up yet: the lid is dimmed, and a pairing code is waiting to be entered.</summary>
-    Setup,
-    // The windows name some states for what the connector is doing rather than for the drawing.
-    Connecting = Setup,
-    Paired = Ready,
-    Busy = Printing
+    Setup
 }

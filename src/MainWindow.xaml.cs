@@ -89,14 +89,14 @@ public partial class MainWindow : Window
         PairingExpiryText.Text = s.PairingExpiresAt is { } at
             ? $"Until {at.ToLocalTime():t}"
             : s.LastError ?? "Connecting…";
-        PairArt.State = s.PairingCode is not null ? ArtState.Connecting : ArtState.Ready;
+        PairArt.State = s.PairingCode is not null ? ArtState.Setup : ArtState.Ready;
 
         (string title, string detail, ArtState art) = !s.Online
             ? ("Reconnecting", "Check the internet", ArtState.Off)
             : s.Active is { } active
                 ? (active.Stage == "Waiting for the printer" ? "Waiting for the printer" : $"Printing {active.ShortId}",
                     Pages(active),
-                    active.Stage == "Waiting for the printer" ? ArtState.Attention : ArtState.Busy)
+                    active.Stage == "Waiting for the printer" ? ArtState.Attention : ArtState.Printing)
                 : s.PrinterProblem is { } trouble
                     ? (trouble, s.PrinterName ?? string.Empty, ArtState.Attention)
                     : s.Mode == "Paused"

@@ -39,7 +39,7 @@ public partial class PrinterArt : UserControl
         Lamp.Fill = new SolidColorBrush(
             _state switch
             {
-                ArtState.Paired or ArtState.Printing => Color.FromRgb(110, 242, 176),
+                ArtState.Ready or ArtState.Printing => Color.FromRgb(110, 242, 176),
                 ArtState.Attention => Color.FromRgb(255, 180, 76),
                 _ => Color.FromArgb(0x77, 255, 255, 255),
             });
@@ -72,9 +72,9 @@ public partial class PrinterArt : UserControl
         {
             // Stop — and release the clock rather than freezing mid-stroke.
             Slide.BeginAnimation(TranslateTransform.YProperty, null);
-            // Paired leaves the sheet resting at the slot, matching the pause point of the
+            // Ready leaves the sheet resting at the slot, matching the pause point of the
             // printing motion.
-            Slide.Y = _state is ArtState.Paired or ArtState.Printing ? -4 : -62;
+            Slide.Y = _state is ArtState.Ready or ArtState.Printing ? -4 : -62;
         }
     }
 }
