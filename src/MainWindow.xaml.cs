@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 
         // An eight-character code is shown as two groups of four, e.g. "ABCD1234" becomes "ABCD
         // 1234"; any other length shows placeholders.
-        PairingCodeText.Text = s.PairingCode is { Length: 8 } code
+        PairingCodeText.Text = s.PairingCode is { Length: Constants.PairCodeLength } code
             ? $"{code[..4]} {code[4..]}"
             : "····  ····";
         // Before a code with an expiry exists, the last error or a connecting message fills this

@@ -149,19 +149,19 @@ public sealed class ApiClient : IDisposable
             {
                 return await SendOnceAsync<T>(method, path, body, token, idempotencyKey, ct).ConfigureAwait(false);
             }
-            catch (ApiException ex) when (attempt < 4 && ((int)ex.Status >= 500 || ex.Status == HttpStatusCode.TooManyRequests))
+            catch (ApiException ex) when (attempt < Constants.ApiRetryAttempts && ((int)ex.Status >= 500 || ex.Status == HttpStatusCode.TooManyRequests))
             {
                 // Passing ct means cancellation by the caller during the wait ends the retries
                 // with an exception.
                 await Task.Delay(delay, ct).ConfigureAwait(false);
                 delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, Constants.ApiRetryMaxDelay.Ticks));
             }
-            catch (HttpRequestException) when (attempt < 4)
+            catch (HttpRequestException) when (attempt < Constants.ApiRetryAttempts)
             {
                 await Task.Delay(delay, ct).ConfigureAwait(false);
                 delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, Constants.ApiRetryMaxDelay.Ticks));
             }
-            catch (TaskCanceledException) when (attempt < 4 && !ct.IsCancellationRequested)
+            catch (TaskCanceledException) when (attempt < Constants.ApiRetryAttempts && !ct.IsCancellationRequested)
             {
                 // Timeout, kein Abbruch durch den Aufrufer.
                 await Task.Delay(delay, ct).ConfigureAwait(false);

@@ -82,7 +82,7 @@ public static class PdfPrinter
             };
             // 300 DPI matches the resolution ToBitmap stamps on each page, so a page keeps its
             // physical size when drawn.
-            var options = new RenderOptions(Dpi: 300, Grayscale: !spec.Colour);
+            var options = new RenderOptions(Dpi: Constants.RenderDpi, Grayscale: !spec.Colour);
             // The PDF is rendered again for every part; pages are produced lazily and each is
             // disposed by PrintPages once drawn.
             using var pages = Conversion.ToImages(pdf, options: options).GetEnumerator();
@@ -266,7 +266,7 @@ public static class PdfPrinter
         // Bgra8888 matches the byte order of GDI's 32bpp format, so rows copy without swapping
         // channels.
         var bitmap = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppRgb);
-        bitmap.SetResolution(300f, 300f);
+        bitmap.SetResolution(Constants.RenderDpi, Constants.RenderDpi);
         var data = bitmap.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
         try
         {
