@@ -102,8 +102,8 @@ public sealed class DispatchEngine : IDisposable
         _cancelledDispatchId = dispatchId;
         // The colour and mono choices may be the same printer or unset. Nulls are dropped and
         // duplicates merged so each spooler is searched once.
-        var scopes = new[] { _printer(false), _printer(true) }.OfType<string>().Distinct(StringComparer.Ordinal);
-        foreach (var printer in scopes)
+        var printers = new[] { _printer(false), _printer(true) }.OfType<string>().Distinct(StringComparer.Ordinal);
+        foreach (var printer in printers)
         {
             var removed = PdfPrinter.TryCancel(printer, DocumentName(dispatchId));
             _log.Info(Guid.NewGuid().ToString(), "dispatch.cancelled", Actor.Connector,
@@ -145,7 +145,7 @@ public sealed class DispatchEngine : IDisposable
 
     private async Task RunDispatchAsync(Dispatch dispatch, CancellationToken ct)
     {
-        var log = Guid.NewGuid().ToString();
+        var correlationId = Guid.NewGuid().ToString();
         while (true)
         {
             // Last guard: payment and shop approval must allow this print.
@@ -156,7 +156,7 @@ public sealed class DispatchEngine : IDisposable
             }
             SetActive(new ActiveJob(dispatch.OrderId, dispatch.ShortId, dispatch.DispatchId,
                 dispatch.Attempt, "Downloading", 0, 0));
-            _log.Info(log, "dispatch.started", Actor.Connector,
+            _log.Info(correlationId, "dispatch.started", Actor.Connector,
                 F(("order_id", dispatch.OrderId), ("dispatch_id", dispatch.DispatchId), ("attempt", dispatch.Attempt)));
 
             string? failure = null;
@@ -216,7 +216,7 @@ public sealed class DispatchEngine : IDisposable
             {
                 // A stale dispatch belongs to nobody now, so its journal entry is dropped.
                 _journal.Clear();
-                _log.Warn(log, "dispatch.stale", Actor.Connector, F(("order_id", dispatch.OrderId), ("dispatch_id", dispatch.DispatchId)));
+                _log.Warn(correlationId, "dispatch.stale", Actor.Connector, F(("order_id", dispatch.OrderId), ("dispatch_id", dispatch.DispatchId)));
                 return;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -233,14 +233,14 @@ public sealed class DispatchEngine : IDisposable
             {
                 await _api.CompletedAsync(_token(), dispatch.OrderId,
                     dispatch.DispatchId, Guid.NewGuid(), ct).ConfigureAwait(false);
-                _log.Info(log, "dispatch.completed", Actor.Connector,
+                _log.Info(correlationId, "dispatch.completed", Actor.Connector,
                     F(("order_id", dispatch.OrderId), ("dispatch_id", dispatch.DispatchId)));
                 Problem?.Invoke(null);
                 return;
             }
             // A failure caused by a cancel is not reported as a dispatch error.
             if (_cancelledDispatchId == dispatch.DispatchId) return;
-            _log.Warn(log, "dispatch.failed", Actor.Connector,
+            _log.Warn(correlationId, "dispatch.failed", Actor.Connector,
                 F(("order_id", dispatch.OrderId), ("dispatch_id", dispatch.DispatchId), ("reason", failure)));
             var result = await _api.DispatchErrorAsync(_token(), dispatch.OrderId, dispatch.DispatchId, failure,
                 Guid.NewGuid(), ct).ConfigureAwait(false);
@@ -392,8 +392,8 @@ public sealed class DispatchEngine : IDisposable
             // 400/401/403 from the source store mean the signature,
             // not the document, is bad.
             catch (ApiException e) when (
-                e.Status is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.Unauthorized
-                or System.Net.HttpStatusCode.Forbidden)
+                e.Status is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized
+                or HttpStatusCode.Forbidden)
             {
                 var refreshed = await _api.ReissueDocumentUrlsAsync(_token(), dispatch.OrderId,
                     dispatch.DispatchId, ct).ConfigureAwait(false);
