@@ -163,7 +163,7 @@ public sealed class ApiClient : IDisposable
             }
             catch (TaskCanceledException) when (attempt < Constants.ApiRetryAttempts && !ct.IsCancellationRequested)
             {
-                // Timeout, kein Abbruch durch den Aufrufer.
+                // A timeout, not a cancel by the caller.
                 await Task.Delay(delay, ct).ConfigureAwait(false);
                 delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, Constants.ApiRetryMaxDelay.Ticks));
             }
@@ -215,7 +215,7 @@ public sealed class ApiClient : IDisposable
         }
         catch (JsonException)
         {
-            // Fehlerkörper nicht parsbar, der Statuscode trägt die Information.
+            // The error body does not parse; the status code carries what is known.
         }
 
         throw new ApiException(response.StatusCode, error);
