@@ -108,7 +108,7 @@ public sealed class StructuredLogger
                 // The file name uses the UTC date, so a new file starts at UTC midnight. It is shared
                 // for writing too, so another process appending at the same moment is no sharing
                 // violation.
-                using var file = new FileStream(System.IO.Path.Combine(Directory, $"connector-{DateTime.UtcNow:yyyyMMdd}.log"),
+                using var file = new FileStream(Path.Combine(Directory, $"connector-{DateTime.UtcNow:yyyyMMdd}.log"),
                     FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 file.Write(System.Text.Encoding.UTF8.GetBytes(line + Environment.NewLine));
             }
